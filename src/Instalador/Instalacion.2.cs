@@ -24,6 +24,11 @@ namespace DalviTix.Instalador {
 
         private static readonly HttpClient Http = CrearHttp();
 
+        /// <summary>El servidor que manda la variable de entorno DALVITIX_SERVIDOR (por ejemplo, el de pruebas de
+        /// stubs/), o nulo si no está puesta. Si está, ocupa el lugar de <see cref="Servidor"/> y de su respaldo.</summary>
+        private static string? ServidorElegido =>
+            Environment.GetEnvironmentVariable("DALVITIX_SERVIDOR") is { Length: > 0 } s ? s.TrimEnd('/') : null;
+
         /// <summary>Segunda dirección del mismo servidor, por si la primera no llega.</summary>
         private const string ServidorDeRespaldo = "https://descargas2.proveedor.example";
 
@@ -154,7 +159,7 @@ namespace DalviTix.Instalador {
                 var cuerpo = "{\"codigo\":\"" + CodigoDeAlta.Formatear(codigo) + "\"" +
                              (equipoLimpio.Length > 0 ? ",\"equipo\":\"" + equipoLimpio + "\"" : "") + "}";
                 using var content = new System.Net.Http.StringContent(cuerpo, System.Text.Encoding.UTF8, "application/json");
-                using HttpResponseMessage resp = await Http.PostAsync("https://descargas.proveedor.example/alta/comprobar", content,
+                using HttpResponseMessage resp = await Http.PostAsync((ServidorElegido ?? Servidor) + "/alta/comprobar", content,
                     acotado.Token).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode) return r;
                 LeerRespuesta(await resp.Content.ReadAsStringAsync().ConfigureAwait(false), r);
@@ -417,7 +422,7 @@ namespace DalviTix.Instalador {
         public async Task DescargarAsync(string destino, CancellationToken ct)
         {
             Exception? ultimo = null;
-            foreach (var donde in new[] { Servidor, ServidorDeRespaldo })
+            foreach (var donde in ServidorElegido is { } elegido ? new[] { elegido } : new[] { Servidor, ServidorDeRespaldo })
             {
                 try { await DescargarDeAsync(donde + RutaDelPaquete, destino, ct).ConfigureAwait(false); return; }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
