@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace DalviTix.Instalador {
     /// <summary>
@@ -88,7 +89,7 @@ namespace DalviTix.Instalador {
         /// </summary>
         private void MostrarComprobacion(string codigo, Comprobacion c) {
             var valido = c?.Valido;
-            EstadoCodigo.Foreground = valido == false ? System.Windows.Media.Brushes.Firebrick : System.Windows.Media.Brushes.SeaGreen;
+            EstadoCodigo.Foreground = valido == false ? Brushes.Firebrick : Brushes.SeaGreen;
             EstadoCodigo.Text = valido == true ? (c.Nombre.Length > 0 ? "✓ Código de " + c.Nombre + "." : "✓ Código válido.")
                 : valido == false ? "Este código no es válido. Revisa que esté bien escrito o pide uno nuevo en el portal."
                 : "";

@@ -97,6 +97,8 @@ namespace DalviTix.Instalador.Tests
         [Theory]
         [InlineData("sin-respuesta", "DalviTix no estaba en marcha en este equipo, o es una versión anterior")]
         [InlineData("respaldo", "el equipo está conectado al servidor de respaldo")]
+        [InlineData("sin-panel", "ese servidor no tiene portal")]
+        [InlineData("sin-firma", "el servidor no reconoció al equipo")]
         [InlineData("espera", "ya se pidió varias veces; espera una hora")]
         [InlineData("Error: disco lleno", "falló la comunicación con el servidor")]
         [InlineData("otra cosa", "otra cosa")]
