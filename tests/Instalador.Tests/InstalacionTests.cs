@@ -18,14 +18,19 @@ namespace DalviTix.Instalador.Tests
         /// <summary>Arranca el servidor de pruebas en un puerto libre, apunta el instalador a él, y hace la prueba.</summary>
         private static async Task ConServidor(Func<Task> prueba, byte[] paquete = null)
         {
+            using var servidor = new ServidorDeAltas(PuertoLibre(), Path.Combine(AppContext.BaseDirectory, "altas.txt"), paquete);
+            Environment.SetEnvironmentVariable("DALVITIX_SERVIDOR", servidor.Direccion);
+            try { await prueba(); }
+            finally { Environment.SetEnvironmentVariable("DALVITIX_SERVIDOR", null); }
+        }
+
+        private static int PuertoLibre()
+        {
             var libre = new TcpListener(IPAddress.Loopback, 0);
             libre.Start();
             var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
             libre.Stop();
-            using var servidor = new ServidorDeAltas(puerto, Path.Combine(AppContext.BaseDirectory, "altas.txt"), paquete);
-            Environment.SetEnvironmentVariable("DALVITIX_SERVIDOR", servidor.Direccion);
-            try { await prueba(); }
-            finally { Environment.SetEnvironmentVariable("DALVITIX_SERVIDOR", null); }
+            return puerto;
         }
 
         [Fact]
@@ -46,10 +51,7 @@ namespace DalviTix.Instalador.Tests
         [Fact]
         public async Task ComprobarCodigo_SinServidor_NoSabeNada()
         {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            Environment.SetEnvironmentVariable("DALVITIX_SERVIDOR", "http://127.0.0.1:" + ((IPEndPoint)libre.LocalEndpoint).Port);
-            libre.Stop();
+            Environment.SetEnvironmentVariable("DALVITIX_SERVIDOR", "http://127.0.0.1:" + PuertoLibre());
             try
             {
                 var c = await Instalacion.ComprobarCodigoAsync("7M42-9KQT-3MVA", CancellationToken.None);
