@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DalviTix.Pruebas;
+using Microsoft.Win32;
 using Xunit;
 
 namespace DalviTix.Instalador.Tests
@@ -140,13 +141,18 @@ namespace DalviTix.Instalador.Tests
         public void EsperaPorOtraInstalacion_SoloCon1618YIntentosQueQuedan(int salida, int intento, bool espera)
             => Assert.Equal(espera, Instalacion.EsperaPorOtraInstalacion(salida, intento));
 
+        /// <summary>Deja algo instalado: una DalviTix.App.dll con versión en la carpeta de instalación.</summary>
+        private static void PonerAlgoInstalado()
+        {
+            Directory.CreateDirectory(Instalacion.CarpetaDeInstalacion);
+            File.Copy(typeof(Instalacion).Assembly.Location, Path.Combine(Instalacion.CarpetaDeInstalacion, "DalviTix.App.dll"), true);
+        }
+
         [Fact]
         public void TocaVincular_ConAlgoInstaladoYCodigoCompleto_SalvoParaCliente()
         {
             Assert.False(Instalacion.TocaVincular("7M42-9KQT-3MVA", ""));    // nada instalado
-            var dll = Path.Combine(Instalacion.CarpetaDeInstalacion, "DalviTix.App.dll");
-            Directory.CreateDirectory(Instalacion.CarpetaDeInstalacion);
-            File.Copy(typeof(Instalacion).Assembly.Location, dll, true);
+            PonerAlgoInstalado();
             try
             {
                 Assert.NotNull(Instalacion.VersionInstalada());
@@ -157,19 +163,57 @@ namespace DalviTix.Instalador.Tests
             finally { Directory.Delete(Instalacion.CarpetaDeInstalacion, true); }
         }
 
+        private static readonly string CarpetaDelEquipo =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalviTix");
+
+        /// <summary>Vincula como la ventana; el servicio, que aquí no hay, se hace presente en su registro.
+        /// Sin servicio espera su minuto entero antes de mirar el registro.</summary>
+        [Fact]
+        public Task Vincular_ElServidorConfirmaQueEsTuyo() => ConServidor(async () =>
+        {
+            PonerAlgoInstalado();
+            Directory.CreateDirectory(CarpetaDelEquipo);
+            File.WriteAllText(Path.Combine(CarpetaDelEquipo, "host-id.txt"), "730793362");
+            var registroDelHost = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "crd-host.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(registroDelHost));
+            using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            try
+            {
+                var avisos = new List<(Paso, EstadoDePaso, string, double)>();
+                var instalacion = new Instalacion();
+                instalacion.Cambio += (p, e, d, a) =>
+                {
+                    lock (avisos) avisos.Add((p, e, d, a));
+                    if (p == Paso.Conectar && e == EstadoDePaso.EnCurso) File.AppendAllText(registroDelHost, "En línea como 730793362\r\n");
+                };
+                var r = await instalacion.VincularAsync(new Opciones { Codigo = "7m42 9kqt 3mva" });
+
+                Assert.True(r.Instalado);
+                Assert.True(r.Vinculado);
+                using (var clave = hklm.OpenSubKey("SOFTWARE\\DalviTix")) Assert.Equal("7M42-9KQT-3MVA", clave?.GetValue("CodigoAlta"));
+                Assert.Equal((Paso.Conectar, EstadoDePaso.Hecho, "El servidor lo confirmó", -1.0), avisos[avisos.Count - 1]);
+            }
+            finally
+            {
+                Directory.Delete(Instalacion.CarpetaDeInstalacion, true);
+                Directory.Delete(CarpetaDelEquipo, true);
+                File.Delete(registroDelHost);
+                hklm.DeleteSubKeyTree("SOFTWARE\\DalviTix", false);
+            }
+        });
+
         [Fact]
         public void IdDelEquipo_SoloConNueveDigitos()
         {
-            var carpeta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalviTix");
-            Directory.CreateDirectory(carpeta);
+            Directory.CreateDirectory(CarpetaDelEquipo);
             try
             {
-                File.WriteAllText(Path.Combine(carpeta, "host-id.txt"), "730-793-362\r\n");
+                File.WriteAllText(Path.Combine(CarpetaDelEquipo, "host-id.txt"), "730-793-362\r\n");
                 Assert.Equal("730793362", Instalacion.IdDelEquipo());
-                File.WriteAllText(Path.Combine(carpeta, "host-id.txt"), "7307933620");
+                File.WriteAllText(Path.Combine(CarpetaDelEquipo, "host-id.txt"), "7307933620");
                 Assert.Equal("", Instalacion.IdDelEquipo());
             }
-            finally { Directory.Delete(carpeta, true); }
+            finally { Directory.Delete(CarpetaDelEquipo, true); }
         }
 
         [Fact]
