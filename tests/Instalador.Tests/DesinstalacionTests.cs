@@ -11,7 +11,7 @@ namespace DalviTix.Instalador.Tests
 {
     public class DesinstalacionTests : IDisposable
     {
-        private static readonly string CarpetaDelEquipo =
+        internal static readonly string CarpetaDelEquipo =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalviTix");
 
         /// <summary>Un equipo con identidad; si se da <paramref name="respuesta"/>, un hilo hace de programa y

@@ -163,8 +163,7 @@ namespace DalviTix.Instalador.Tests
             finally { Directory.Delete(Instalacion.CarpetaDeInstalacion, true); }
         }
 
-        private static readonly string CarpetaDelEquipo =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalviTix");
+        private static readonly string CarpetaDelEquipo = DesinstalacionTests.CarpetaDelEquipo;
 
         /// <summary>Vincula como la ventana; el servicio, que aquí no hay, se hace presente en su registro.
         /// Sin servicio espera su minuto entero antes de mirar el registro.</summary>
