@@ -183,6 +183,8 @@ namespace DalviTix.Instalador {
             else if (r.DeOtro)
                 MostrarAviso("Este equipo ya es de otro cliente",
                     "El servidor dice que este equipo está vinculado a otro cliente, así que el código no se aplicó.\n\n" + TextoDelId(r.Id));
+            else if (r.Error.Length > 0)
+                MostrarAviso("El código no es válido", r.Error);
             else
                 MostrarAviso("Código guardado",
                     "El código quedó guardado en este equipo. Se conectará solo y aparecerá en el portal en unos minutos.");

@@ -244,11 +244,16 @@ namespace DalviTix.Instalador {
                     var c = await ComprobarCodigoAsync(codigo, CancellationToken.None, r.Id).ConfigureAwait(false);
                     if (c.Equipo == "tuyo") r.Vinculado = true;
                     else if (c.Equipo == "otro") r.DeOtro = true;
-                    else if (c.Valido == false) break;       // código no válido
+                    else if (c.Valido == false)       // código no válido
+                    {
+                        r.Error = "El servidor dice que el código " + codigo + " no es válido. Revisa que esté bien escrito o pide uno nuevo en el portal.";
+                        break;
+                    }
                 }
 
                 Avisar(Paso.Conectar, r.Vinculado ? EstadoDePaso.Hecho : EstadoDePaso.Aviso,
                     r.Vinculado ? "El servidor lo confirmó" : r.DeOtro ? "El equipo ya era de otra persona" :
+                    r.Error.Length > 0 ? "El servidor dice que el código no es válido" :
                     r.EnLinea ? "En línea; el servidor todavía no lo confirma" : "Todavía no contesta el servidor; se conectará solo");
             }
             catch { Avisar(Paso.Conectar, EstadoDePaso.Aviso, "No se pudo comprobar; el código quedó guardado"); }

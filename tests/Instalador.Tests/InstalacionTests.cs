@@ -166,9 +166,12 @@ namespace DalviTix.Instalador.Tests
         private static readonly string CarpetaDelEquipo = DesinstalacionTests.CarpetaDelEquipo;
 
         /// <summary>Vincula como la ventana; el servicio, que aquí no hay, se hace presente en su registro.
-        /// Sin servicio espera su minuto entero antes de mirar el registro.</summary>
-        [Fact]
-        public Task Vincular_ElServidorConfirmaQueEsTuyo() => ConServidor(async () =>
+        /// Sin servicio espera su minuto entero antes de mirar el registro. Un código que el servidor no
+        /// reconoce queda guardado, pero no se da por bueno.</summary>
+        [Theory]
+        [InlineData("7m42 9kqt 3mva", true, "El servidor lo confirmó")]
+        [InlineData("ZZZZ-ZZZZ-ZZZZ", false, "El servidor dice que el código no es válido")]
+        public Task Vincular_ElServidorConfirmaQueEsTuyoONoReconoceElCodigo(string codigo, bool vinculado, string ultimo) => ConServidor(async () =>
         {
             PonerAlgoInstalado();
             Directory.CreateDirectory(CarpetaDelEquipo);
@@ -185,12 +188,13 @@ namespace DalviTix.Instalador.Tests
                     lock (avisos) avisos.Add((p, e, d, a));
                     if (p == Paso.Conectar && e == EstadoDePaso.EnCurso) File.AppendAllText(registroDelHost, "En línea como 730793362\r\n");
                 };
-                var r = await instalacion.VincularAsync(new Opciones { Codigo = "7m42 9kqt 3mva" });
+                var r = await instalacion.VincularAsync(new Opciones { Codigo = codigo });
 
                 Assert.True(r.Instalado);
-                Assert.True(r.Vinculado);
-                using (var clave = hklm.OpenSubKey("SOFTWARE\\DalviTix")) Assert.Equal("7M42-9KQT-3MVA", clave?.GetValue("CodigoAlta"));
-                Assert.Equal((Paso.Conectar, EstadoDePaso.Hecho, "El servidor lo confirmó", -1.0), avisos[avisos.Count - 1]);
+                Assert.Equal(vinculado, r.Vinculado);
+                Assert.Equal(vinculado, r.Error.Length == 0);
+                using (var clave = hklm.OpenSubKey("SOFTWARE\\DalviTix")) Assert.Equal(CodigoDeAlta.Formatear(codigo), clave?.GetValue("CodigoAlta"));
+                Assert.Equal((Paso.Conectar, vinculado ? EstadoDePaso.Hecho : EstadoDePaso.Aviso, ultimo, -1.0), avisos[avisos.Count - 1]);
             }
             finally
             {
