@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -110,7 +112,9 @@ namespace DalviTix.Instalador {
             MostrarPasos("Instalando DalviTix", true);
             var instalacion = new Instalacion();
             instalacion.Cambio += AlCambiar;
-            MostrarResultado(await instalacion.EjecutarAsync(opciones, _instalando.Token), opciones.IconoEnEscritorio);
+            // El icono del escritorio se da por puesto solo si está: PonerAccesos calla sus fallos.
+            MostrarResultado(await instalacion.EjecutarAsync(opciones, _instalando.Token),
+                opciones.IconoEnEscritorio && File.Exists(Accesos.AccesosDirectos.Escritorio));
         }
 
         private void AlCancelar(object sender, RoutedEventArgs e) {
@@ -201,6 +205,11 @@ namespace DalviTix.Instalador {
         }
 
         private void AlCerrar(object sender, RoutedEventArgs e) => Close();
+
+        /// <summary>Mientras se ven los pasos, se instala o se vincula: cerrar la ventana terminaría
+        /// el programa a mitad (sin accesos directos, o con el servicio parado).</summary>
+        private void AlCerrarLaVentana(object sender, CancelEventArgs e)
+            => e.Cancel = PaginaPasos.Visibility == Visibility.Visible;
 
         // --- Las fotos ---
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -59,6 +60,11 @@ namespace DalviTix.Instalador {
         }
 
         private void AlCerrar(object sender, RoutedEventArgs e) => Close();
+
+        /// <summary>Mientras se ven los pasos, se está quitando: cerrar la ventana terminaría el
+        /// programa y dejaría el equipo a medio quitar.</summary>
+        private void AlCerrarLaVentana(object sender, CancelEventArgs e)
+            => e.Cancel = PaginaPasos.Visibility == Visibility.Visible;
 
         /// <summary>Deja la ventana en la pantalla que se pide, con valores de muestra y por los mismos
         /// métodos que en el uso real, sin quitar nada.</summary>
