@@ -119,16 +119,16 @@ namespace DalviTix.Instalador {
 
             // Every relaunch must come back to this path, so --quitar is added when no argument
             // contains it.
-            var buscar = Juntar(args);
-            if (buscar.IndexOf("--quitar", StringComparison.OrdinalIgnoreCase) < 0) {
-                buscar = ("--quitar " + buscar).Trim();
+            var argumentos = Juntar(args);
+            if (argumentos.IndexOf("--quitar", StringComparison.OrdinalIgnoreCase) < 0) {
+                argumentos = ("--quitar " + argumentos).Trim();
             }
 
             if (!Instalacion.EsAdministrador()) {
                 // With no window, no permission prompt can be shown, so it ends with code 5.
                 if (silencio) { Shutdown(5); return; }
                 try {
-                    Process.Start(new ProcessStartInfo(yo, buscar) { UseShellExecute = true, Verb = "runas" });
+                    Process.Start(new ProcessStartInfo(yo, argumentos) { UseShellExecute = true, Verb = "runas" });
                 } catch (Win32Exception) {
                     MessageBox.Show(
                         "Para quitar DalviTix hace falta el permiso de administrador de este equipo." +
@@ -153,7 +153,7 @@ namespace DalviTix.Instalador {
                     File.Copy(yo, copia, true);
                     // Without the shell, the copy starts with this process's administrator token
                     // and no second prompt.
-                    var info = new ProcessStartInfo(copia, buscar) {
+                    var info = new ProcessStartInfo(copia, argumentos) {
                         UseShellExecute = false,
                         // FUERA del árbol que va a borrar, para no llevarse
                         // el directorio de trabajo de la copia.
@@ -233,13 +233,13 @@ namespace DalviTix.Instalador {
         /// </summary>
         private static void Fotos(Arranque arranque, string carpeta) {
             Directory.CreateDirectory(carpeta);
-            var pasajes = new[] {
+            var pantallas = new[] {
                 "1-codigo-vacio", "2-codigo-valido", "3-codigo-malo",
                 "4-descargando", "5-instalando", "6-listo", "7-sin-conexion",
                 "8-error", "9-ya-instalado", "10-vincular", "11-vinculando", "12-vinculado",
                 "13-con-icono", "14-listo-con-icono",
             };
-            foreach (var puesto in pasajes) {
+            foreach (var puesto in pantallas) {
                 // Each screen starts from a fresh Arranque with Forzar on and no code; only
                 // MsiLocal and Perfil are carried over.
                 var a = new Arranque { Forzar = true, MsiLocal = arranque.MsiLocal, Perfil = arranque.Perfil };
@@ -259,8 +259,8 @@ namespace DalviTix.Instalador {
             }
 
             // Y las pantallas de Quitar.
-            var paseQuitar = new[] { "q1-preguntar", "q2-quitando", "q3-listo", "q4-con-aviso", "q5-error" };
-            foreach (var puesto in paseQuitar) {
+            var pantallasDeQuitar = new[] { "q1-preguntar", "q2-quitando", "q3-listo", "q4-con-aviso", "q5-error" };
+            foreach (var puesto in pantallasDeQuitar) {
                 var ventana = new Quitar {
                     WindowStartupLocation = WindowStartupLocation.Manual,
                     Left = -4000, Top = -4000,
