@@ -20,7 +20,6 @@ namespace DalviTix.Instalador {
             DispatcherUnhandledException += AlFallar;
 
             var yo = Assembly.GetExecutingAssembly().Location;
-            var args = e.Args;
 
             // El nombre del archivo puede traer el código de alta: el
             // que manda el enlace de un cliente lo lleva dentro.
@@ -28,31 +27,31 @@ namespace DalviTix.Instalador {
             var delNombre = CodigoDeAlta.DeNombreDeArchivo(nombre);
             // An explicit --codigo wins over one in the file name. CodigoVeniaEnLaDescarga is true
             // only when the name was the sole source.
-            var codigoPedido = CodigoDeAlta.Formatear(Arg("--codigo", ref args));
+            var codigoPedido = CodigoDeAlta.Formatear(Arg("--codigo", e.Args));
 
             var arranque = new Arranque {
                 Codigo = codigoPedido.Length > 0 ? codigoPedido : delNombre ?? "",
                 CodigoVeniaEnLaDescarga = codigoPedido.Length == 0 && delNombre != null,
-                Perfil = Arg("--perfil", ref args)
+                Perfil = Arg("--perfil", e.Args)
                     ?? (CodigoDeAlta.NombreEsDeCliente(nombre) ? "cliente" : ""),
-                MsiLocal = Arg("--msi", ref args),
-                Forzar = Bandera("--forzar", ref args),
+                MsiLocal = Arg("--msi", e.Args),
+                Forzar = Bandera("--forzar", e.Args),
             };
 
             // --foto comes before everything else, including removal and the .NET check.
-            var foto = Arg("--foto", ref args);
+            var foto = Arg("--foto", e.Args);
             if (foto != null) { Fotos(arranque, foto); Shutdown(0); return; }
 
             // Quitar: por la opción o por el nombre del archivo.
-            if (Bandera("--quitar", ref args)
+            if (Bandera("--quitar", e.Args)
                 || nombre.IndexOf("Quitar", StringComparison.OrdinalIgnoreCase) >= 0) {
                 // The full original argument list goes along, so a relaunch repeats every option.
                 ArrancarQuitar(yo, e.Args,
-                    Bandera("--silencio", ref args),
+                    Bandera("--silencio", e.Args),
                     // Sin --conservar-identidad se borra también la
                     // identidad del equipo.
-                    !Bandera("--conservar-identidad", ref args),
-                    Bandera("--quitar-red", ref args));
+                    !Bandera("--conservar-identidad", e.Args),
+                    Bandera("--quitar-red", e.Args));
                 return;
             }
 
@@ -285,7 +284,7 @@ namespace DalviTix.Instalador {
             Shutdown(1);
         }
 
-        private static string Arg(string nombre, ref string[] a) {
+        private static string Arg(string nombre, string[] a) {
             // The first match wins, and its value is whatever follows it, even another option. A
             // name in last position gives null.
             var i = Array.FindIndex(a, x => string.Equals(x, nombre, StringComparison.OrdinalIgnoreCase));
@@ -296,7 +295,7 @@ namespace DalviTix.Instalador {
         /// <summary>
         /// Presence anywhere counts, in any case, even as another option's value.
         /// </summary>
-        private static bool Bandera(string nombre, ref string[] a)
+        private static bool Bandera(string nombre, string[] a)
             => a.Any(x => string.Equals(x, nombre, StringComparison.OrdinalIgnoreCase));
     }
 
