@@ -250,14 +250,14 @@ namespace DalviTix.Instalador
                 if (!Directory.Exists(CarpetaDelEquipo))
                     return "sin-respuesta";          // nunca se instaló: no hay a quién pedírselo
 
-                var posada = Path.Combine(CarpetaDelEquipo, "baja-request.flag");    // lo que lee el programa
+                var aviso = Path.Combine(CarpetaDelEquipo, "baja-request.flag");    // lo que lee el programa
                 var respuesta = Path.Combine(CarpetaDelEquipo, "baja-resultado.txt"); // lo que pone la respuesta
                 // Removes an earlier answer so a stale result is not taken as this request's
                 // reply.
                 try { if (File.Exists(respuesta)) File.Delete(respuesta); } catch { }
 
                 var puesto = DateTime.UtcNow;
-                File.WriteAllText(posada, puesto.Ticks.ToString());
+                File.WriteAllText(aviso, puesto.Ticks.ToString());
 
                 try
                 {
@@ -285,7 +285,7 @@ namespace DalviTix.Instalador
                 {
                     // The flag is removed in every case, so the program cannot act on it after
                     // this wait has given up.
-                    try { File.Delete(posada); } catch { }           // si aún no fue, pues ya no se quiere
+                    try { File.Delete(aviso); } catch { }           // si aún no fue, pues ya no se quiere
                     try { File.Delete(respuesta); } catch { }
                 }
             }
@@ -499,7 +499,7 @@ namespace DalviTix.Instalador
 
                 // Se busca su entrada de desinstalación en la vista de 64 y en la de 32 bits. Un MSI
                 // se desinstala por su código; si no, se usa el QuietUninstallString o el UninstallString.
-                string del = null;
+                string desinstalador = null;
                 bool enMsi = false;
                 string codigoMsi = "";
                 foreach (var vista in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
@@ -518,19 +518,19 @@ namespace DalviTix.Instalador
                                 { enMsi = true; codigoMsi = nombre; continue; }
                                 // With several non-MSI entries, the last one read wins. An MSI
                                 // entry found anywhere takes precedence over it.
-                                del = (entrada.GetValue("QuietUninstallString") ?? entrada.GetValue("UninstallString")) as string;
+                                desinstalador = (entrada.GetValue("QuietUninstallString") ?? entrada.GetValue("UninstallString")) as string;
                             }
                     }
 
                 // "no-estaba" only when there is no executable, no MSI and no uninstall string.
-                if (exe == null && !enMsi && del == null) return "no-estaba";
+                if (exe == null && !enMsi && desinstalador == null) return "no-estaba";
 
                 if (exe != null)
                 {
                     // The session is closed while the executable still exists. Its exit code is
                     // only logged and does not change the result.
-                    int lo = Correr(exe, "logout", TimeSpan.FromSeconds(20));
-                    Anota("tailscale logout → " + lo);
+                    int cierre = Correr(exe, "logout", TimeSpan.FromSeconds(20));
+                    Anota("tailscale logout → " + cierre);
                 }
 
                 if (enMsi)
@@ -540,13 +540,13 @@ namespace DalviTix.Instalador
                     // As with the main package, 3010 and 1605 count as done.
                     return (msi == 0 || msi == 3010 || msi == 1605) ? "ok" : "código " + msi;
                 }
-                else if (!string.IsNullOrWhiteSpace(del))
+                else if (!string.IsNullOrWhiteSpace(desinstalador))
                 {
                     // Los desinstaladores .exe se callan con /S, si no lo llevan ya.
-                    int i = Correr(Path.Combine(Environment.SystemDirectory, "cmd.exe"),
-                        "/c \"" + del + (del.IndexOf("/S", StringComparison.Ordinal) >= 0 ? "" : " /S") + "\"",
+                    int salida = Correr(Path.Combine(Environment.SystemDirectory, "cmd.exe"),
+                        "/c \"" + desinstalador + (desinstalador.IndexOf("/S", StringComparison.Ordinal) >= 0 ? "" : " /S") + "\"",
                         TimeSpan.FromMinutes(4));
-                    return i == 0 ? "ok" : "código " + i;
+                    return salida == 0 ? "ok" : "código " + salida;
                 }
                 // Reached when only the executable was found. Its logout counts as the whole
                 // removal.
